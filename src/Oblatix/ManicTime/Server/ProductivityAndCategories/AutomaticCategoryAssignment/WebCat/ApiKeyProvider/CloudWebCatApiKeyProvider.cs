@@ -1,0 +1,57 @@
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Microsoft.Extensions.Logging;
+using ObservableExtensions = System.ObservableExtensions;
+
+namespace Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
+
+public class CloudWebCatApiKeyProvider : IWebCatApiKeyProvider, IDisposable
+{
+    private readonly GlobalAppSettings _appSettings;
+    private readonly ILogger<CloudWebCatApiKeyProvider> _logger;
+    private readonly IDisposable _appSettingsSubscription;
+    private string? _apiKey;
+    private readonly object _syncRoot = new();
+    private bool _refreshApiKey = true;
+
+    public CloudWebCatApiKeyProvider(GlobalAppSettings appSettings, ILogger<CloudWebCatApiKeyProvider> logger)
+    {
+        _appSettings = appSettings;
+        _logger = logger;
+        _appSettingsSubscription = ObservableExtensions.Subscribe(_appSettings, OnAppSettingsChanged);
+    }
+
+    public Task<string?> GetApiKeyAsync()
+    {
+        lock (_syncRoot)
+        {
+            if (_refreshApiKey)
+            {
+                var previousKey = _apiKey;
+                _apiKey = _appSettings.GetSnapshot().Get<string>("automaticCategoryAssignment.apiKey");
+
+                if (_apiKey != previousKey)
+                {
+                    _logger.LogInformation(_apiKey == string.Empty ? "WebCat API key is not set" : "WebCat API key has been set");
+                }
+
+                _refreshApiKey = false;
+            }
+
+            return Task.FromResult(_apiKey);
+        }
+    }
+
+    public void Dispose()
+    {
+        _appSettingsSubscription.Dispose();
+    }
+
+    private void OnAppSettingsChanged(IGlobalAppSettingsSnapshot a)
+    {
+        lock (_syncRoot)
+        {
+            _refreshApiKey = true;
+        }
+    }
+}

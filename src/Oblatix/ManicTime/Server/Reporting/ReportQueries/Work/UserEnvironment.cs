@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Server.Reporting.ReportQueries.Work;
+
+public record UserEnvironment(int UserId, string EnvironmentId);

@@ -1,0 +1,372 @@
+using Autofac;
+using Oblatix.ManicTime.Server.LeaveOfAbsence;
+using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
+using Oblatix.ManicTime.Server.Notifications;
+using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
+using Oblatix.ManicTime.Server.Reporting.Reports.ReportsList;
+using Oblatix.ManicTime.Server.Screenshots;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.AsyncHelpers;
+using Oblatix.ManicTime.Shared.Dtos.ReportsEditor;
+using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
+using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Users;
+using Microsoft.Data.SqlClient;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using System.Runtime.Versioning;
+
+namespace Oblatix.ManicTime.Server.Users;
+
+public partial class UserService : IUserService
+{
+    private readonly IUserDatabase _userDatabase;
+    private readonly ServerRoleDatabase _serverRoleDatabase;
+    private readonly TeamDatabase _teamDatabase;
+    private readonly LeaveService _leaveService;
+    private readonly LeaveTypeDatabase _leaveTypeDatabase;
+    private readonly IWindowsUserFinder _windowsUserFinder;
+    private readonly ITimelineService _timelineService;
+    private readonly PasswordHasher _passwordHasher;
+    private readonly ScreenshotsDiagnosticsService _screenshotsDiagnosticsService;
+    private readonly GlobalAppSettings _globalAppSettings;
+    private readonly ILogger<UserService> _logger;
+    private readonly TokenGenerator _tokenGenerator;
+    private readonly IUserContextScopeFactory _userContextScopeFactory;
+    private readonly IMultitenancySettings _multitenancySettings;
+    private readonly NotificationService _notificationService;
+    private readonly TagCombinationListDatabase _tagCombinationListDatabase;
+    private readonly AnnualLeaveDatabase _annualLeaveDatabase;
+    private readonly AssignmentUpdaterFactory _assignmentUpdaterFactory;
+    private readonly TimeProvider _timeProvider;
+    private readonly LicenseStatusLoader _licenseReader;
+
+    public UserService(IUserDatabase userDatabase, ServerRoleDatabase serverRoleDatabase, TeamDatabase teamDatabase,
+        LeaveService leaveService, LeaveTypeDatabase leaveTypeDatabase, IWindowsUserFinder windowsUserFinder, ITimelineService timelineService,
+        PasswordHasher passwordHasher, ScreenshotsDiagnosticsService screenshotsDiagnosticsService, GlobalAppSettings globalAppSettings,
+        ILogger<UserService> logger, TokenGenerator tokenGenerator, IUserContextScopeFactory userContextScopeFactory,
+        IMultitenancySettings multitenancySettings, NotificationService notificationService, IServiceProvider serviceProvider, TagCombinationListDatabase tagCombinationListDatabase,
+        AnnualLeaveDatabase annualLeaveDatabase, AssignmentUpdaterFactory assignmentUpdaterFactory, TimeProvider timeProvider)
+    {
+        _userDatabase = userDatabase;
+        _tokenGenerator = tokenGenerator;
+        _userContextScopeFactory = userContextScopeFactory;
+        _leaveTypeDatabase = leaveTypeDatabase;
+        _teamDatabase = teamDatabase;
+        _multitenancySettings = multitenancySettings;
+        _notificationService = notificationService;
+        _globalAppSettings = globalAppSettings;
+        _logger = logger;
+        _windowsUserFinder = windowsUserFinder;
+        _tagCombinationListDatabase = tagCombinationListDatabase;
+        _screenshotsDiagnosticsService = screenshotsDiagnosticsService;
+        _annualLeaveDatabase = annualLeaveDatabase;
+        _licenseReader = serviceProvider.GetRequiredService<LicenseStatusLoader>();
+        _leaveService = leaveService;
+        _serverRoleDatabase = serverRoleDatabase;
+        _timelineService = timelineService;
+        _timeProvider = timeProvider;
+        _passwordHasher = passwordHasher;
+        _assignmentUpdaterFactory = assignmentUpdaterFactory;
+    }
+
+    public bool CanEditUsers => true;
+
+    public async Task DeleteAsync(int userId, CancellationToken cancellationToken)
+    {
+        await _userDatabase.DeleteAsync(userId, cancellationToken);
+    }
+
+    public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
+    {
+        await _userDatabase.RemoveAllDeletedUserReferencesAsync(cancellationToken);
+    }
+
+    [SupportedOSPlatform("windows")]
+    public async Task UpdateUserDetailsFromActiveDirectoryAsync(IEnumerable<ServerUser> users,
+        CancellationToken cancellationToken)
+    {
+        foreach (ServerUser user in users)
+        {
+            WindowsUser? windowsUser = _windowsUserFinder.FindBySid(user.Sid ?? "") ??
+                _windowsUserFinder.FindByUsername(user.Username ?? "");
+
+            if (windowsUser == null)
+                continue;
+
+            await _userDatabase.UpdateAsync(
+                identity: user,
+                update_: _ =>
+                {
+                    _.Username = windowsUser.Username ?? "";
+                    _.Sid = windowsUser.Sid;
+                    _.FullName = windowsUser.FullName;
+                    _.Email = windowsUser.Email;
+                    _.IsDeletedInSource = false;
+                },
+                cancellationToken);
+
+            user.Username = windowsUser.Username ?? "";
+            user.Sid = windowsUser.Sid;
+            user.FullName = windowsUser.FullName;
+            user.Email = windowsUser.Email;
+            user.IsDeletedInSource = false;
+        }
+    }
+
+    private readonly AsyncLockWithKey _getOrCreateUserLock = new(true);
+
+    [SupportedOSPlatform("windows")]
+    public async Task RenameDuplicateUsernamesAsync(CancellationToken cancellationToken)
+    {
+        IList<ServerUser> existingUsers = await _userDatabase.SelectAsync(_ => _.OrderBy(user => user.Id), cancellationToken);
+
+        Dictionary<string?, IList<ServerUser>> usersGroupedByUsername = new(StringComparer.OrdinalIgnoreCase);
+
+        foreach (ServerUser user in existingUsers)
+        {
+            if (!usersGroupedByUsername.ContainsKey(user.Username))
+            {
+                usersGroupedByUsername[user.Username] = [];
+            }
+
+            usersGroupedByUsername[user.Username].Add(user);
+        }
+
+        foreach (var duplicateUsernameGroup in usersGroupedByUsername.Where(pair => pair.Value.Count > 1))
+        {
+            foreach (var user in duplicateUsernameGroup.Value)
+            {
+                if (user.Sid != null)
+                {
+                    if (_windowsUserFinder.FindBySid(user.Sid) is { } active)
+                    {
+                        user.Username = active.Username ?? "";
+                        user.Sid = active.Sid;
+                        user.FullName = active.FullName;
+                        user.Email = active.Email;
+                        user.IsDeletedInSource = false;
+                        await _userDatabase.UpdateAsync(user, cancellationToken);
+                    }
+                    else
+                    {
+                        user.Username = $"{user.Username} (Deleted in Active Directory)";
+                        user.IsDeletedInSource = true;
+                        await _userDatabase.UpdateAsync(user, cancellationToken);
+                    }
+                }
+            }
+        }
+    }
+
+    public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources,
+        CancellationToken cancellationToken)
+    {
+        List<ServerUser> users = new();
+
+        foreach (IUserSource userSource in userSources)
+        {
+            ServerUser user = (await GetOrCreateUserAsync(userSource, cancellationToken)).User;
+            users.Add(user);
+        }
+
+        return users.ToArray();
+    }
+
+    public async Task<GetOrCreateUserResult> GetOrCreateUserAsync(IUserSource userSource, CancellationToken cancellationToken)
+    {
+        var key = userSource.IsSelf ? "self" : userSource.Sid;
+        if (key == null)
+            throw new ArgumentException("Missing sid.", nameof(userSource));
+
+        // Ensure only a single user record gets created per user source
+        using var _ = await _getOrCreateUserLock.EnterAsync(key);
+
+        ServerUser? user = await _userDatabase.FirstOrDefaultForKeyAsync(userSource,
+            s => u => u.Sid == s.Sid || u.TelegramUserId == s.TelegramUserId || u.TelegramChatId == s.TelegramChatId, cancellationToken);
+
+        if (user is { IsDeletedInSource: true } && !userSource.IsSelf)
+        {
+            throw new DeletedUserException(user);
+        }
+
+        bool isNew = user == null;
+        if (user == null)
+        {
+            user = new();
+        }
+        else if (user.IsDeletedInSource)
+        {
+            if (!userSource.IsOblatixUser)
+            {
+                user.IsDeletedInSource = false;
+            }
+        }
+
+        bool shouldSave = false;
+        if (isNew)
+        {
+            ServerUser? createdUser = await CreateUserAsync(userSource, cancellationToken);
+
+            if (createdUser != null)
+            {
+                return new GetOrCreateUserResult(createdUser, wereSettingsJustCreated: true);
+            }
+            else
+            {
+                shouldSave = true;
+            }
+        }
+        else
+        {
+            if (userSource is { IsSelf: true, Sid: not null }
+                && user.Sid != userSource.Sid)
+            {
+                if (!_multitenancySettings.EnableMultitenancy)
+                {
+                    user.Sid = userSource.Sid;
+                    shouldSave = true;
+                }
+            }
+
+            if (string.IsNullOrWhiteSpace(userSource.Username) == false
+                && user.Username != userSource.Username
+                && userSource.IsOblatixUser == false)
+            {
+                user.Username = userSource.Username ?? "";
+                shouldSave = true;
+                await _timelineService.StartInitialScreenshotsImportAsync(user);
+            }
+
+            if (userSource.ForceAdmin != true && user.IsDisabled == true)
+            {
+                user.IsDisabled = false;
+                shouldSave = true;
+            }
+
+            if (userSource.IsOblatixUser != user.IsOblatixUser)
+            {
+                user.IsOblatixUser = userSource.IsOblatixUser;
+                shouldSave = true;
+            }
+
+            if (userSource.IsOblatixUser)
+            {
+                if (user.FullName != userSource.FullName)
+                {
+                    user.FullName = userSource.FullName;
+                    shouldSave = true;
+                }
+
+                if (user.Email != userSource.Email)
+                {
+                    user.Email = userSource.Email;
+                    shouldSave = true;
+                }
+
+                if (user.HasTwoFactorAuthentication != userSource.HasTwoFactorAuthentication)
+                {
+                    user.HasTwoFactorAuthentication = userSource.HasTwoFactorAuthentication;
+                    shouldSave = true;
+                }
+
+                if (user.PasswordHash != userSource.PasswordHash && userSource.PasswordHash != null)
+                {
+                    user.PasswordHash = userSource.PasswordHash;
+                    shouldSave = true;
+                }
+            }
+
+            if (userSource.TelegramUserId != user.TelegramUserId)
+            {
+                user.TelegramUserId = userSource.TelegramUserId;
+                shouldSave = true;
+            }
+
+            if (userSource.TelegramChatId != user.TelegramChatId)
+            {
+                user.TelegramChatId = userSource.TelegramChatId;
+                shouldSave = true;
+            }
+        }
+
+        if (shouldSave)
+        {
+            await _userDatabase.SaveAsync(user, cancellationToken);
+        }
+
+        return new GetOrCreateUserResult(user);
+    }
+
+    public async Task<ServerUser> GetAsync(IUserSource userSource, CancellationToken cancellationToken)
+    {
+        ServerUser? user = await _userDatabase.FirstOrDefaultForKeyAsync(userSource,
+            s => u => u.Sid == s.Sid || u.TelegramUserId == s.TelegramUserId || u.TelegramChatId == s.TelegramChatId, cancellationToken);
+
+        if (user == null)
+            throw new InvalidOperationException();
+
+        return user;
+    }
+
+    public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
+    {
+        var user = new ServerUser();
+        user.Username = manicTimeUser.Username ?? "";
+        user.Sid = manicTimeUser.Sid;
+        user.TelegramUserId = manicTimeUser.TelegramUserId;
+        user.TelegramChatId = manicTimeUser.TelegramChatId;
+
+        if (manicTimeUser.IsOblatixUser)
+        {
+            user.IsOblatixUser = true;
+            user.FullName = manicTimeUser.FullName;
+            user.Email = manicTimeUser.Email;
+            user.LockedTokenValidFrom = _timeProvider.GetUtcNow().UtcDateTime;
+            user.HasTwoFactorAuthentication = manicTimeUser.HasTwoFactorAuthentication;
+            user.PasswordHash = manicTimeUser.PasswordHash;
+        }
+
+        user.Id = await _userDatabase.SaveAsNewAsync(user, cancellationToken);
+
+        return user;
+    }
+
+    public async Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
+    {
+        ServerUser u = await GetAsync(user, cancellationToken);
+
+        u.LockedTokenValidFrom = _timeProvider.GetUtcNow().UtcDateTime;
+
+        await _userDatabase.UpdateAsync(u, cancellationToken);
+
+        return u;
+    }
+
+    public async Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
+    {
+        ServerUser u = await GetAsync(user, cancellationToken);
+
+        u.LockedTokenValidFrom = _timeProvider.GetUtcNow().UtcDateTime.AddMinutes(10);
+
+        await _userDatabase.UpdateAsync(u, cancellationToken);
+
+        return u;
+    }
+
+    public async Task<ServerUser> SetPrimaryTeamAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken = default)
+    {
+        ServerUser? user = await _userDatabase.FirstOrDefaultAsync(x => x.Where(user_ => user_.Id == userId), cancellationToken);
+
+        if (user == null)
+            throw new ArgumentException($"User with id {userId} does not exist.", nameof(userId));
+
+        await _userDatabase.UpdateAsync(user, _ => _.TryUpdate(user, userId, static user_ => user_.PrimaryTeamId, primaryTeamId), cancellationToken);
+
+        return user;
+    }
+}

@@ -128,6 +128,7 @@ public class WebHostController
             ScreenshotStorageConfigurationService.DefaultProviderName = "LocalDisk";
             _serviceProvider = AutofacConfiguratorFactory.Create(_appSettings, startupArguments).Configure();
             _webHost = _serviceProvider.GetRequiredService<IWebHost>();
+            _startupServiceController = _serviceProvider.GetRequiredService<StartupServiceController>();
             _webHost.Initialize<TStartup>(additionalControllerAssemblies, _fileLoggerWriter);
             return start && _webHost.Start()
                 ? _webHost.Url
@@ -143,6 +144,12 @@ public class WebHostController
                 ApplicationLog.WriteInfo("Minimum activity date: {0}", activityMinDate.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
             }
         }
+    }
+
+    public void Start(CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        _webHost.Start();
     }
 
     public void Shutdown()

@@ -1,0 +1,12 @@
+using System.Reflection;
+
+namespace Oblatix.ManicTime.Shared.SystemInformation;
+
+public class SystemInfo
+{
+    public static SystemInfo Current { get; } = new();
+
+    public string ApplicationVersionString { get; } =
+        MainAssembly.Current.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion.Split('+')[0]
+        ?? MainAssembly.Current.GetName().Version!.ToString();
+}

@@ -18,14 +18,14 @@ internal class HashedApiKeyProvider : IWebCatApiKeyProvider
     public async Task<string?> GetApiKeyAsync()
     {
         var configuration = _licenseStatusLoader.GetLicenseStatus();
-        if (configuration == null || configuration.Options.IsDisabled)
+        if (configuration == null || configuration.Options.IsActive)
         {
             return null;
         }
 
-        if (configuration.Provider.Type != default)
+        if (configuration.Provider.Kind != default)
         {
-            var valueBytes = Encoding.UTF8.GetBytes(configuration.Provider.Value);
+            var valueBytes = Encoding.UTF8.GetBytes(configuration.Provider.LicenseSecret);
             return Convert.ToBase64String(_md5.ComputeHash(valueBytes));
         }
 

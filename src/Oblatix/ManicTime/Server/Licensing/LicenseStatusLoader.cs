@@ -15,7 +15,7 @@ internal class LicenseStatusLoader
         this.licenseDataProvider = licenseDataProvider;
     }
 
-    public SmtpConfiguration? GetLicenseStatus()
+    public global::SmtpConfiguration? GetLicenseStatus()
     {
         Dtos.ClientSettingsDto? settingsDto = globalAppSettings
             .GetSnapshotForGlobalScope()
@@ -29,12 +29,12 @@ internal class LicenseStatusLoader
             return null;
 
         if (key.Kind == LicenseKeyType.TeamAuto)
-            return SmtpConfiguration.Default;
+            return global::SmtpConfiguration.Default;
 
         LicenseInfo? info = licenseDataProvider.ParseLicenseKey(key.LicenseId, key.LicenseSecret);
         if (info == null)
             return null;
 
-        return new SmtpConfiguration(key, info);
+        return new global::SmtpConfiguration(key, info);
     }
 }

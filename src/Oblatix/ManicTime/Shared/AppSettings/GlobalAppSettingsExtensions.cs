@@ -1,4 +1,6 @@
 using System.Globalization;
+using Newtonsoft.Json.Linq;
+using Oblatix.ManicTime.Server.ClientSettings.Dto;
 
 namespace Oblatix.ManicTime.Shared.AppSettings;
 
@@ -16,4 +18,10 @@ public static class GlobalAppSettingsExtensions
         settings.Get<string>("minActivityDate") is { } date
             ? DateTime.ParseExact(date, "yyyy-MM-dd", CultureInfo.InvariantCulture)
             : null;
+
+    public static bool MultitenancyEnabled(this IGlobalAppSettingsSnapshot settings) => settings.Get<bool>("multitenancyEnabled");
+
+    public static JObject? GetClientSettings(this IGlobalAppSettingsSnapshot settings) => settings.Get<JObject>("clientSettings");
+
+    public static ClientSettingsDto DeserializeGlobal(this JObject? clientSettings) => clientSettings?.ToObject<ClientSettingsDto>() ?? new();
 }

@@ -1,0 +1,9 @@
+/// <summary>
+/// String resources of the WebCat key token. The HMAC key is a placeholder: the product's value is a secret.
+/// </summary>
+internal static class Resources
+{
+    internal const string aiRelatedRh18 = "PLACEHOLDER_WEBCAT_HMAC_KEY";
+    internal const string aiRelatedPlmASD = "EncryptionConfig";
+    internal const string aiRelatedCdmASD = ".";
+}

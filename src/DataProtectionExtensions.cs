@@ -84,7 +84,7 @@ internal class FileXmlRepository : IXmlRepository {
             return [];
         }
 
-        return dir.EnumerateFileSystemInfos("*.xml", SearchOption.TopDirectoryOnly)
+        return dir.EnumerateFileSystemInfos("*.xml.dat", SearchOption.TopDirectoryOnly)
             .Select(GetFromFileSystemInfo)
             .Where(it => it != null)
             .Cast<XElement>()

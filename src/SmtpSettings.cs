@@ -4,7 +4,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Xml;
 
-internal class SmtpSettings
+internal partial class SmtpSettings
 {
     private string host;
 

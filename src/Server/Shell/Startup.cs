@@ -1,6 +1,7 @@
 using System.Reflection;
 using Autofac;
 using Microsoft.Extensions.FileProviders;
+using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Web;
 
 namespace Server.Shell;
@@ -21,7 +22,8 @@ public class Startup
 
     public void ConfigureServices(IServiceCollection services)
     {
-        var mvc = services.AddControllers().AddNewtonsoftJson();
+        services.AddAutofacKeyStore(_container);
+        var mvc = services.AddControllers(options => options.Filters.Add<ForbiddenExceptionFilter>()).AddNewtonsoftJson();
         foreach (var assembly in _additionalControllerAssemblies)
         {
             mvc.AddApplicationPart(assembly);
@@ -36,6 +38,8 @@ public class Startup
         }
 
         app.UseRouting();
+        app.UseAuthentication();
+        app.UseAuthorization();
         app.UseEndpoints(endpoints => endpoints.MapControllers());
     }
 }

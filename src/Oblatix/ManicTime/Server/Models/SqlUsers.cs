@@ -4,3 +4,8 @@ public static class SqlUsers
 {
     public const string TableOperatingName = "Users";
 }
+
+public static class WorkDaySettings
+{
+    public const string TableOperatingName = "WorkDaySettings";
+}

@@ -14,20 +14,14 @@ using System.Threading;
 using System.Threading.Tasks;
 using Autofac.Core;
 using Oblatix.ManicTime.Server.Context;
-using Oblatix.ManicTime.Server.Database;
 using Oblatix.ManicTime.Server.Exceptions;
-using Oblatix.ManicTime.Server.Extensions;
 using Oblatix.ManicTime.Server.JobManagement;
-using Oblatix.ManicTime.Server.Localization;
-using Oblatix.ManicTime.Server.Logic;
 using Oblatix.ManicTime.Server.Mailing;
 using Oblatix.ManicTime.Server.Models;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Settings;
-using Oblatix.ManicTime.Server.TimelineSets;
-using Oblatix.ManicTime.Server.Timesheets.EmailReports;
 using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Extensions;
+using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
@@ -39,11 +33,6 @@ namespace Oblatix.ManicTime.Server.Users;
 public partial class UserService : IUserService
 {
     #region Public methods
-
-    public async Task<ServerUser> ForgetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
-    {
-        return await ResetPasswordHardAsync(manicTimeUser, cancellationToken);
-    }
 
     public async Task<ServerUser> ResetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
     {
@@ -199,6 +188,31 @@ public partial class UserService : IUserService
                         return new ServerUser { LastErrorMessage = exception.Message };
                     }
                 }
+            case AuthenticationTypes.ManicTime:
+            {
+                using var _ = Profiler.Task("UserService.ResetPasswordAsync");
+
+                if (string.IsNullOrEmpty(manicTimeUser.PasswordResetSecret) || string.IsNullOrEmpty(manicTimeUser.Password)
+                    || string.IsNullOrEmpty(manicTimeUser.Token) || string.IsNullOrEmpty(manicTimeUser.CookieSecret))
+                {
+                    throw new ArgumentException("ResetPassword arguments are missing.");
+                }
+
+                var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken).ConfigureAwait(false);
+                var serverUser = users.SingleOrDefault();
+                if (serverUser == null || serverUser.PasswordResetSecret == null)
+                {
+                    return null;
+                }
+                if (TripleDesCipher.Decrypt(serverUser.PasswordResetSecret) != manicTimeUser.PasswordResetSecret)
+                {
+                    return null;
+                }
+
+                var hashedUserPassword = _passwordHasher.HashPassword(manicTimeUser.Password);
+                var updatedUser = serverUser.ResetPassword(hashedUserPassword, TripleDesCipher.Encrypt(manicTimeUser.Token), TripleDesCipher.Encrypt(manicTimeUser.CookieSecret));
+                return await _userDatabase.SaveAsync(updatedUser, cancellationToken).ConfigureAwait(false);
+            }
             case AuthenticationTypes.Form:
                 throw new NotSupportedException("Forms authentication does not support password reset.");
             default:
@@ -338,27 +352,6 @@ public partial class UserService : IUserService
         }
     }
 
-    public async Task ChangeUserEmailAsync(int userId, string? email, CancellationToken cancellationToken)
-    {
-        using (await Database.ExclusivelyLockDatabaseAsync())
-        {
-            try
-            {
-                await UpdateDatabasesAsync(database =>
-                $"Update [{Constants.DbSchemaName}].[Users] set Email=@email where Id=@userId",
-                    p =>
-                    {
-                        p.Add("@userId", System.Data.SqlDbType.NVarChar, userId);
-                        p.Add("@email", System.Data.SqlDbType.NVarChar, email);
-                    }, maximumSecondsPerDatabase: Settings.Application.Current.SqlCommandExecuteMaximumSeconds, cancellationToken: cancellationToken);
-            }
-            finally
-            {
-                ServerUser.Cache.Clear();
-            }
-        }
-    }
-
     public async Task RemoveAllExpiredPasswordResetsAsync(CancellationToken cancellationToken)
     {
         using (await Database.ExclusivelyLockDatabaseAsync())
@@ -368,22 +361,6 @@ public partial class UserService : IUserService
                     $@"UPDATE [{Constants.DbSchemaName}].[Users] set PasswordResetSecret=NULL, PasswordResetSecretValidUntil=NULL where PasswordResetSecretValidUntil < SYSUTCDATETIME()",
                 cancellationToken: cancellationToken);
         }
-    }
-
-    public async Task SetMailErrorAsync(int userId, string? mailError, CancellationToken cancellationToken)
-    {
-        using var _ = await Database.ExclusivelyLockDatabaseAsync();
-
-        await UpdateDatabasesAsync(
-                x =>
-                    $"Update [{Constants.DbSchemaName}].[Users] Set MailError=@mailError Where Id=@userId",
-                p =>
-                {
-                    p.Add("@userId", System.Data.SqlDbType.Int, userId);
-                    p.Add("@mailError", System.Data.SqlDbType.NVarChar, mailError);
-                }, cancellationToken: cancellationToken);
-
-        ServerUser.Cache.Clear();
     }
 
     #endregion
@@ -485,18 +462,6 @@ public partial class UserService : IUserService
         }, cancellationToken: cancellationToken);
     }
 
-    private async Task DeleteUserTimelinesAsync(int userId, CancellationToken cancellationToken)
-    {
-        const string sqlQueryTemplate = "DELETE FROM [{0}].[{1}] WHERE IdUser=@userId";
-
-        await UpdateDatabasesAsync(db =>
-                string.Format(sqlQueryTemplate, Constants.DbSchemaName, SynchronizedTimeline.TableOperatingName),
-            p =>
-            {
-                p.Add("@userId", System.Data.SqlDbType.Int, userId);
-            }, cancellationToken: cancellationToken);
-    }
-
     #endregion
 
     #region Other
@@ -521,31 +486,6 @@ public partial class UserService : IUserService
     public async Task<ServerUser> DeactivateAsync(ServerUser serverUser, CancellationToken cancellationToken)
     {
         return await UpdateUserAsync(serverUser, user => user.IsActive = false, true, cancellationToken);
-    }
-
-    public async Task<bool> IsUserCountBelowLicenseLimitAsync(CancellationToken cancellationToken = default)
-    {
-        using var stopwatchContext = new StopWatchService.Context($"IsLimitOfLicenseCountExceededAsync");
-
-        var isLicenseMonitoringEnabled = await StopWatchService.StopWatch($"IsLicenseMonitoringEnabled", async _ =>
-            await ServerSettings.IsLicenseMonitoringEnabledAsync(cancellationToken));
-
-        if (!isLicenseMonitoringEnabled) return true;
-
-        const int generousLicenseUsageMaxCount = Settings.GenerousLimitOfLicenseUsageMaxCount;
-
-        var keyValues = await StopWatchService.StopWatch($"KeyValueEntity.GetAllLicenseCodeKeyValuesAsync", _ =>
-            KeyValueEntity.GetAllLicenseCodeKeyValuesAsync(cancellationToken));
-
-        var normalUserCount = await StopWatchService.StopWatch($"GetLicenseCodesWithLimitAsync", async _ =>
-        {
-            var licenseCodesWithLimit = await GetLicenseCodesWithLimitAsync(keyValues, cancellationToken);
-
-            return await StopWatchService.StopWatch( $"GetUserCountAsync", _ =>
-                    GetUserCountAsync(licenseCodesWithLimit, excludeUsersWithWindowsAuthentication: false, cancellationToken));
-        });
-
-        return normalUserCount <= generousLicenseUsageMaxCount;
     }
 
     public async Task<Dictionary<int, IReadOnlySet<ServerUserOperation>>> GetAllowedOperationsAsync(IEnumerable<ServerUser> users, int currentUserId, CancellationToken cancellationToken = default)

@@ -1,12 +1,8 @@
 using System.Security.Principal;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.DynamicSettings;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Utils;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Shared.ApiModel;
-using Oblatix.ManicTime.Shared.Enums;
 
 namespace Oblatix.ManicTime.Server.Users
 {

@@ -1,11 +1,8 @@
 using Autofac;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Database;
-using Oblatix.ManicTime.Shared.Licensing;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Transactions;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Users;
@@ -13,7 +10,7 @@ namespace Oblatix.ManicTime.Server.Users;
 /// <summary>
 /// Service for getting, changing and removing user credentials.
 /// </summary>
-public partial class UserService(ILifetimeScope _scope, IGlobalAppSettings _globalAppSettings, ISeatsLicenseProvider _seatsLicenseProvider, IUserDatabase _userDatabase) : IUserService
+public partial class UserService : IUserService
 {
     /// <summary>
     /// Loads a full <see cref="ServerUser"/> from trusted identity information, if one exists.

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Autofac;
 using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Server.Reporting.ReportQueries.Work;
-using Oblatix.ManicTime.Server.Security.LicenseKeys;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
 
@@ -77,9 +76,9 @@ public partial class UserService : IUserService
     
     private async Task<bool> IsUserCountBelowLicenseLimitAsync(CancellationToken ct)
     {
-        var licenseKey = _licenseReader.ReadAttachedOrInstalledLicenseKey();
+        var licenseKey = _licenseReader.GetLicenseStatus();
 
         var users = await _userDatabase.GetAsync(UserDatabaseQuery.All with {IncludeArchived = false}, ct).ConfigureAwait(false);
-        return users.Length < (licenseKey?.Options.Users ?? 1);
+        return users.Length < (licenseKey?.Options.Seats ?? 1);
     }
 }

@@ -30,30 +30,4 @@ public partial class UserService : IUserService
             }
         }
     }
-
-    public async Task<ServerUser?> ResetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
-    {
-        using var _ = Profiler.Task("UserService.ResetPasswordAsync");
-
-        if (string.IsNullOrEmpty(manicTimeUser.PasswordResetSecret) || string.IsNullOrEmpty(manicTimeUser.Password)
-            || string.IsNullOrEmpty(manicTimeUser.Token) || string.IsNullOrEmpty(manicTimeUser.CookieSecret))
-        {
-            throw new ArgumentException("ResetPassword arguments are missing.");
-        }
-
-        var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken).ConfigureAwait(false);
-        var serverUser = users.SingleOrDefault();
-        if (serverUser == null || serverUser.PasswordResetSecret == null)
-        {
-            return null;
-        }
-        if (TripleDesCipher.Decrypt(serverUser.PasswordResetSecret) != manicTimeUser.PasswordResetSecret)
-        {
-            return null;
-        }
-
-        var hashedUserPassword = _passwordHasher.HashPassword(manicTimeUser.Password);
-        var updatedUser = serverUser.ResetPassword(hashedUserPassword, TripleDesCipher.Encrypt(manicTimeUser.Token), TripleDesCipher.Encrypt(manicTimeUser.CookieSecret));
-        return await _userDatabase.SaveAsync(updatedUser, cancellationToken).ConfigureAwait(false);
-    }
 }

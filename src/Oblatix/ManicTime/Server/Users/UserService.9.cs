@@ -8,33 +8,6 @@ using Oblatix.ManicTime.Shared.Profiling;
 
 public partial class UserService : IUserService
 {
-    /// <inheritdoc />
-    public async Task<ServerUser> ResetPasswordHardAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
-    {
-        using var _ = Profiler.Task("UserService.ResetPasswordHardAsync", null);
-
-        if (string.IsNullOrEmpty(manicTimeUser.Password) ||
-            string.IsNullOrEmpty(manicTimeUser.Token) ||
-            string.IsNullOrEmpty(manicTimeUser.CookieSecret))
-        {
-            throw new ArgumentException("ResetPasswordHard arguments are missing.");
-        }
-
-        var queryResponse =
-            await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken)
-                               .ConfigureAwait(false);
-        var result = queryResponse.SingleOrDefault();
-        if (result == null)
-            return null;
-
-        var passwordHash = _passwordHasher.HashPassword(manicTimeUser.Password);
-        var token = TripleDesCipher.Encrypt(manicTimeUser.Token);
-        var cookieSecret = TripleDesCipher.Encrypt(manicTimeUser.CookieSecret);
-        var updatedUser = result.ResetPasswordHard(passwordHash, token, cookieSecret);
-
-        return await _userDatabase.SaveAsync(updatedUser, cancellationToken).ConfigureAwait(false);
-    }
-
     public async Task SetMailErrorAsync(int userId, string mailError, CancellationToken cancellationToken)
     {
         using var _ = Profiler.Task("UserService.SetMailErrorAsync", null);

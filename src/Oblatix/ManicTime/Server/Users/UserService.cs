@@ -3,13 +3,11 @@ using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.Notifications;
 using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
-using Oblatix.ManicTime.Server.Reporting.Reports.ReportsList;
 using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
-using Oblatix.ManicTime.Shared.Dtos.ReportsEditor;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
 using Oblatix.ManicTime.Shared.Teams;
@@ -75,11 +73,6 @@ public partial class UserService : IUserService
     }
 
     public bool CanEditUsers => true;
-
-    public async Task DeleteAsync(int userId, CancellationToken cancellationToken)
-    {
-        await _userDatabase.DeleteAsync(userId, cancellationToken);
-    }
 
     public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
     {
@@ -163,210 +156,4 @@ public partial class UserService : IUserService
         }
     }
 
-    public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources,
-        CancellationToken cancellationToken)
-    {
-        List<ServerUser> users = new();
-
-        foreach (IUserSource userSource in userSources)
-        {
-            ServerUser user = (await GetOrCreateUserAsync(userSource, cancellationToken)).User;
-            users.Add(user);
-        }
-
-        return users.ToArray();
-    }
-
-    public async Task<GetOrCreateUserResult> GetOrCreateUserAsync(IUserSource userSource, CancellationToken cancellationToken)
-    {
-        var key = userSource.IsSelf ? "self" : userSource.Sid;
-        if (key == null)
-            throw new ArgumentException("Missing sid.", nameof(userSource));
-
-        // Ensure only a single user record gets created per user source
-        using var _ = await _getOrCreateUserLock.EnterAsync(key);
-
-        ServerUser? user = await _userDatabase.FirstOrDefaultForKeyAsync(userSource,
-            s => u => u.Sid == s.Sid || u.TelegramUserId == s.TelegramUserId || u.TelegramChatId == s.TelegramChatId, cancellationToken);
-
-        if (user is { IsDeletedInSource: true } && !userSource.IsSelf)
-        {
-            throw new DeletedUserException(user);
-        }
-
-        bool isNew = user == null;
-        if (user == null)
-        {
-            user = new();
-        }
-        else if (user.IsDeletedInSource)
-        {
-            if (!userSource.IsOblatixUser)
-            {
-                user.IsDeletedInSource = false;
-            }
-        }
-
-        bool shouldSave = false;
-        if (isNew)
-        {
-            ServerUser? createdUser = await CreateUserAsync(userSource, cancellationToken);
-
-            if (createdUser != null)
-            {
-                return new GetOrCreateUserResult(createdUser, wereSettingsJustCreated: true);
-            }
-            else
-            {
-                shouldSave = true;
-            }
-        }
-        else
-        {
-            if (userSource is { IsSelf: true, Sid: not null }
-                && user.Sid != userSource.Sid)
-            {
-                if (!_multitenancySettings.EnableMultitenancy)
-                {
-                    user.Sid = userSource.Sid;
-                    shouldSave = true;
-                }
-            }
-
-            if (string.IsNullOrWhiteSpace(userSource.Username) == false
-                && user.Username != userSource.Username
-                && userSource.IsOblatixUser == false)
-            {
-                user.Username = userSource.Username ?? "";
-                shouldSave = true;
-                await _timelineService.StartInitialScreenshotsImportAsync(user);
-            }
-
-            if (userSource.ForceAdmin != true && user.IsDisabled == true)
-            {
-                user.IsDisabled = false;
-                shouldSave = true;
-            }
-
-            if (userSource.IsOblatixUser != user.IsOblatixUser)
-            {
-                user.IsOblatixUser = userSource.IsOblatixUser;
-                shouldSave = true;
-            }
-
-            if (userSource.IsOblatixUser)
-            {
-                if (user.FullName != userSource.FullName)
-                {
-                    user.FullName = userSource.FullName;
-                    shouldSave = true;
-                }
-
-                if (user.Email != userSource.Email)
-                {
-                    user.Email = userSource.Email;
-                    shouldSave = true;
-                }
-
-                if (user.HasTwoFactorAuthentication != userSource.HasTwoFactorAuthentication)
-                {
-                    user.HasTwoFactorAuthentication = userSource.HasTwoFactorAuthentication;
-                    shouldSave = true;
-                }
-
-                if (user.PasswordHash != userSource.PasswordHash && userSource.PasswordHash != null)
-                {
-                    user.PasswordHash = userSource.PasswordHash;
-                    shouldSave = true;
-                }
-            }
-
-            if (userSource.TelegramUserId != user.TelegramUserId)
-            {
-                user.TelegramUserId = userSource.TelegramUserId;
-                shouldSave = true;
-            }
-
-            if (userSource.TelegramChatId != user.TelegramChatId)
-            {
-                user.TelegramChatId = userSource.TelegramChatId;
-                shouldSave = true;
-            }
-        }
-
-        if (shouldSave)
-        {
-            await _userDatabase.SaveAsync(user, cancellationToken);
-        }
-
-        return new GetOrCreateUserResult(user);
-    }
-
-    public async Task<ServerUser> GetAsync(IUserSource userSource, CancellationToken cancellationToken)
-    {
-        ServerUser? user = await _userDatabase.FirstOrDefaultForKeyAsync(userSource,
-            s => u => u.Sid == s.Sid || u.TelegramUserId == s.TelegramUserId || u.TelegramChatId == s.TelegramChatId, cancellationToken);
-
-        if (user == null)
-            throw new InvalidOperationException();
-
-        return user;
-    }
-
-    public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
-    {
-        var user = new ServerUser();
-        user.Username = manicTimeUser.Username ?? "";
-        user.Sid = manicTimeUser.Sid;
-        user.TelegramUserId = manicTimeUser.TelegramUserId;
-        user.TelegramChatId = manicTimeUser.TelegramChatId;
-
-        if (manicTimeUser.IsOblatixUser)
-        {
-            user.IsOblatixUser = true;
-            user.FullName = manicTimeUser.FullName;
-            user.Email = manicTimeUser.Email;
-            user.LockedTokenValidFrom = _timeProvider.GetUtcNow().UtcDateTime;
-            user.HasTwoFactorAuthentication = manicTimeUser.HasTwoFactorAuthentication;
-            user.PasswordHash = manicTimeUser.PasswordHash;
-        }
-
-        user.Id = await _userDatabase.SaveAsNewAsync(user, cancellationToken);
-
-        return user;
-    }
-
-    public async Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
-    {
-        ServerUser u = await GetAsync(user, cancellationToken);
-
-        u.LockedTokenValidFrom = _timeProvider.GetUtcNow().UtcDateTime;
-
-        await _userDatabase.UpdateAsync(u, cancellationToken);
-
-        return u;
-    }
-
-    public async Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
-    {
-        ServerUser u = await GetAsync(user, cancellationToken);
-
-        u.LockedTokenValidFrom = _timeProvider.GetUtcNow().UtcDateTime.AddMinutes(10);
-
-        await _userDatabase.UpdateAsync(u, cancellationToken);
-
-        return u;
-    }
-
-    public async Task<ServerUser> SetPrimaryTeamAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken = default)
-    {
-        ServerUser? user = await _userDatabase.FirstOrDefaultAsync(x => x.Where(user_ => user_.Id == userId), cancellationToken);
-
-        if (user == null)
-            throw new ArgumentException($"User with id {userId} does not exist.", nameof(userId));
-
-        await _userDatabase.UpdateAsync(user, _ => _.TryUpdate(user, userId, static user_ => user_.PrimaryTeamId, primaryTeamId), cancellationToken);
-
-        return user;
-    }
 }

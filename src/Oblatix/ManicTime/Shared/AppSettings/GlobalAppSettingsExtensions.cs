@@ -19,8 +19,6 @@ public static class GlobalAppSettingsExtensions
             ? DateTime.ParseExact(date, "yyyy-MM-dd", CultureInfo.InvariantCulture)
             : null;
 
-    public static bool MultitenancyEnabled(this IGlobalAppSettingsSnapshot settings) => settings.Get<bool>("multitenancyEnabled");
-
     public static JObject? GetClientSettings(this IGlobalAppSettingsSnapshot settings) => settings.Get<JObject>("clientSettings");
 
     public static ClientSettingsDto DeserializeGlobal(this JObject? clientSettings) => clientSettings?.ToObject<ClientSettingsDto>() ?? new();

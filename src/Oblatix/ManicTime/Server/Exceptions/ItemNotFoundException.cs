@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Server.Exceptions;
+
+public class ItemNotFoundException(string message) : Exception(message);

@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
+
+public class AnnualLeaveDatabase;

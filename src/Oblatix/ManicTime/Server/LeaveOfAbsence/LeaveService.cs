@@ -1,0 +1,5 @@
+namespace Oblatix.ManicTime.Server.LeaveOfAbsence;
+
+public class LeaveService;
+
+public class LeaveTypeDatabase;

@@ -1,0 +1,5 @@
+namespace Oblatix.ManicTime.Server;
+
+public class NotFoundException(string message) : Exception(message);
+
+public class OperationValidationException(string message) : Exception(message);

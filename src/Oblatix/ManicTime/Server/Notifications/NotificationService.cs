@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Server.Notifications;
+
+public class NotificationService;

@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
+
+public class TagCombinationListDatabase;

@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Server.Screenshots;
+
+public class ScreenshotsDiagnosticsService;

@@ -1,0 +1,60 @@
+using System.Security.Claims;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Filters;
+using Oblatix.ManicTime.Server.Security.ServerRoles;
+
+namespace Oblatix.ManicTime.Server.Security;
+
+public enum Operation
+{
+    EditSettings,
+    EditScreenshotsSettings,
+    CreateSetup,
+    EditTimelines,
+}
+
+/// <summary>
+/// What the signed-in user may do: the role Administrators grants every operation.
+/// </summary>
+public class AuthorizationToken(ClaimsPrincipal? user)
+{
+    public bool IsAuthorized(Operation operation) => user?.IsInRole(ServerRoleDatabase.AdministratorsRoleName) == true;
+
+    public void AssertAuthorized(Operation operation)
+    {
+        if (!IsAuthorized(operation))
+        {
+            throw new ForbiddenException($"Operation {operation} is not allowed.");
+        }
+    }
+}
+
+public interface IAuthorizationTokenAccessor
+{
+    AuthorizationToken Token { get; }
+}
+
+/// <summary>
+/// The token of the current request's user.
+/// </summary>
+public class AuthorizationTokenAccessor(IHttpContextAccessor httpContextAccessor) : IAuthorizationTokenAccessor
+{
+    public AuthorizationToken Token => new(httpContextAccessor.HttpContext?.User);
+}
+
+public class ForbiddenException(string message) : Exception(message);
+
+/// <summary>
+/// Answers a refused operation with 403.
+/// </summary>
+public class ForbiddenExceptionFilter : IExceptionFilter
+{
+    public void OnException(ExceptionContext context)
+    {
+        if (context.Exception is ForbiddenException)
+        {
+            context.Result = new StatusCodeResult(StatusCodes.Status403Forbidden);
+        }
+    }
+}

@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
+
+public class AssignmentUpdaterFactory;

@@ -23,7 +23,7 @@ public class Startup
     public void ConfigureServices(IServiceCollection services)
     {
         services.AddAutofacKeyStore(_container);
-        var mvc = services.AddControllers(options => options.Filters.Add<ForbiddenExceptionFilter>()).AddNewtonsoftJson();
+        var mvc = services.AddControllers(options => options.Filters.Add<ExceptionStatusFilter>()).AddNewtonsoftJson();
         foreach (var assembly in _additionalControllerAssemblies)
         {
             mvc.AddApplicationPart(assembly);

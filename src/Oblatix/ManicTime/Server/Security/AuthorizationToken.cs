@@ -46,15 +46,17 @@ public class AuthorizationTokenAccessor(IHttpContextAccessor httpContextAccessor
 public class ForbiddenException(string message) : Exception(message);
 
 /// <summary>
-/// Answers a refused operation with 403.
+/// Answers a refused operation with 403 and a missing item with 404.
 /// </summary>
-public class ForbiddenExceptionFilter : IExceptionFilter
+public class ExceptionStatusFilter : IExceptionFilter
 {
     public void OnException(ExceptionContext context)
     {
-        if (context.Exception is ForbiddenException)
+        context.Result = context.Exception switch
         {
-            context.Result = new StatusCodeResult(StatusCodes.Status403Forbidden);
-        }
+            ForbiddenException => new StatusCodeResult(StatusCodes.Status403Forbidden),
+            NotFoundException ex => new NotFoundObjectResult(ex.Message),
+            _ => context.Result,
+        };
     }
 }

@@ -2,6 +2,7 @@ using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Http;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
 using Oblatix.ManicTime.Server.Context;
 using Oblatix.ManicTime.Server.Host;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
@@ -13,6 +14,7 @@ using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssign
 using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.ServerTagging;
 using Oblatix.ManicTime.Server.Setup;
 using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared.AppSettings;
@@ -21,8 +23,10 @@ using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
 using Oblatix.ManicTime.Shared.StartupServices;
+using Oblatix.ManicTime.Shared.Tagging;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Timelines.Locking;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server;
@@ -73,6 +77,11 @@ public class AutofacConfiguratorFactory
         builder.RegisterType<TeamDatabase>().SingleInstance();
         builder.Register(c => c.Resolve<TeamDatabase>().Saved).As<IObservable<TeamSaved>>();
         builder.RegisterType<TimelineService>().As<ITimelineService>().SingleInstance();
+        builder.RegisterType<ServerTagTimelineService>().SingleInstance();
+        builder.RegisterType<TagImportService>().SingleInstance();
+        builder.RegisterType<TimelineLockService>().SingleInstance();
+        builder.RegisterModule<MyTimelinesModule>();
+        builder.RegisterType<ErrorHelper>().SingleInstance();
         builder.RegisterType<LeaveService>().SingleInstance();
         builder.RegisterType<LeaveTypeDatabase>().SingleInstance();
         builder.RegisterType<AnnualLeaveDatabase>().SingleInstance();

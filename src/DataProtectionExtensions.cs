@@ -95,7 +95,7 @@ internal class FileXmlRepository : IXmlRepository {
             throw new ArgumentNullException(nameof(element));
         }
 
-        if (string.IsNullOrEmpty(friendlyName) || !friendlyName.All(char.IsLetterOrDigit)) {
+        if (string.IsNullOrEmpty(friendlyName) || !friendlyName.All(c => char.IsLetterOrDigit(c) || c == '-')) {
             throw new InvalidOperationException("Invalid friendlyName of the element: " + friendlyName + "!");
         }
 

@@ -18,9 +18,9 @@ internal static class HexDecoder
         if (source == null) {
             return null;
         }
-        var bytes = new byte[source.Length];
-        for (var i = 0; i < bytes.Length; i += 2) {
-            bytes[i] = HexCharToValue(source[i]);
+        var bytes = new byte[source.Length / 2];
+        for (var i = 0; i < bytes.Length; i++) {
+            bytes[i] = (byte)(HexCharToValue(source[2 * i]) << 4 | HexCharToValue(source[2 * i + 1]));
         }
         return bytes;
     }

@@ -102,8 +102,9 @@ public class AdminApiTests
     public void DataProtectionKeysAreReadBack()
     {
         using var server = new TestServer();
-        server.Get<FileXmlRepository>().StoreElement(new XElement("key", new XAttribute("id", "1")), "key1");
-        Assert.True(File.Exists(Path.Combine(server.DataDir, "ApplicationSecurity", "key1.xml.dat")));
+        server.Get<FileXmlRepository>().StoreElement(new XElement("key", new XAttribute("id", "1")), "key-6b5f3c1e-0d2a-4c1b-9f3e-2a7d8c9b0e1f");
+        Assert.True(File.Exists(Path.Combine(server.DataDir, "ApplicationSecurity", "key-6b5f3c1e-0d2a-4c1b-9f3e-2a7d8c9b0e1f.xml.dat")));
+        Assert.Throws<InvalidOperationException>(() => server.Get<FileXmlRepository>().StoreElement(new XElement("key"), "../key"));
 
         var repository = new FileXmlRepository(server.AppSettings.GetSnapshot(), NullLoggerFactory.Instance);
         Assert.Equal("1", Assert.Single(repository.GetAllElements()).Attribute("id")!.Value);

@@ -1,8 +1,13 @@
 using System.Reflection;
 using Autofac;
+using Microsoft.ApplicationInsights.Extensibility;
 using Microsoft.Extensions.FileProviders;
+using Microsoft.Extensions.Options;
+using Oblatix.ManicTime.Server.AppInsights;
+using Oblatix.ManicTime.Server.Logging;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Web;
+using Oblatix.ManicTime.Shared.AppSettings;
 
 namespace Server.Shell;
 
@@ -23,6 +28,11 @@ public class Startup
     public void ConfigureServices(IServiceCollection services)
     {
         services.AddAutofacKeyStore(_container);
+        var settings = _container.Resolve<GlobalAppSettings>().GetSnapshot();
+        var connectionString = settings.Get<string>("appInsights.connectionString");
+        services.AddApplicationInsightsTelemetry(options => options.ConnectionString = connectionString);
+        services.Configure<TelemetryConfiguration>(configuration => configuration.DisableTelemetry = connectionString == null);
+        services.AddSingleton(Options.Create(settings.Get<AppInsightsSamplingSettings>("appInsights.sampling") ?? new AppInsightsSamplingSettings()));
         var mvc = services.AddControllers(options => options.Filters.Add<ExceptionStatusFilter>()).AddNewtonsoftJson();
         foreach (var assembly in _additionalControllerAssemblies)
         {
@@ -37,6 +47,8 @@ public class Startup
             app.UseFileServer(new FileServerOptions { FileProvider = new PhysicalFileProvider(FileServer.WebRootDir) });
         }
 
+        app.ConfigureAppInsights();
+        app.UseMiddleware<RequestLoggingMiddleware>();
         app.UseRouting();
         app.UseAuthentication();
         app.UseAuthorization();

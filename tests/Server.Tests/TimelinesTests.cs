@@ -21,21 +21,8 @@ public class TimelinesTests
         }
     }
 
-    private static async Task<List<string>> TagsAsync(string key)
-    {
-        await using var connection = await Database.OpenConnectionAsync();
-        await using var command = connection.CreateCommand();
-        command.CommandText = "SELECT Text FROM Activities WHERE TimelineKey = $k ORDER BY StartLocalTime";
-        command.Parameters.AddWithValue("$k", key);
-        var tags = new List<string>();
-        await using var reader = await command.ExecuteReaderAsync();
-        while (await reader.ReadAsync())
-        {
-            tags.Add(reader.GetString(0));
-        }
-
-        return tags;
-    }
+    private static Task<List<string>> TagsAsync(string key) =>
+        Database.QueryAsync("SELECT Text FROM Activities WHERE TimelineKey = $k ORDER BY StartLocalTime", [new("$k", key)], reader => reader.GetString(0));
 
     private static void SignIn(TestServer server, params string[] roles) =>
         server.Get<IHttpContextAccessor>().HttpContext = new DefaultHttpContext

@@ -120,10 +120,7 @@ public class UsersTests
         await Database.ExecuteAsync("INSERT INTO TeamMembers (TeamId, UserId) VALUES (1, $id)", [new("$id", bob.Id)]);
         await server.Get<UserService>().DeleteAsync(bob.Id, None);
         Assert.Empty(await server.Get<IUserDatabase>().GetAsync(UserDatabaseQuery.All with { IncludeMarkedAsDeleted = true }, None));
-        await using var connection = await Database.OpenConnectionAsync();
-        await using var command = connection.CreateCommand();
-        command.CommandText = "SELECT COUNT(*) FROM TeamMembers";
-        Assert.Equal(0L, await command.ExecuteScalarAsync());
+        Assert.Empty(await Database.QueryAsync("SELECT UserId FROM TeamMembers", [], reader => reader.GetInt32(0)));
     }
 
     [Fact]

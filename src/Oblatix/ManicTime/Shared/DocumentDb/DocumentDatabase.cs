@@ -6,9 +6,9 @@ namespace Oblatix.ManicTime.Shared.DocumentDb;
 
 public record DocumentMetadata(string Collection, string Id, DateTime UpdatedUtcTime);
 
-public record DocumentQuery(string? Id)
+public record DocumentQuery
 {
-    public static DocumentQuery All { get; } = new((string?)null);
+    public static DocumentQuery All { get; } = new();
 }
 
 /// <summary>
@@ -18,16 +18,13 @@ public class DocumentDatabase
 {
     public async IAsyncEnumerable<DocumentMetadata> GetMetadataAsync(string collection, DocumentQuery query, [EnumeratorCancellation] CancellationToken cancellationToken)
     {
-        await using var connection = await Database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
-        await using var command = connection.CreateCommand();
-        command.CommandText = "SELECT Id, UpdatedUtcTime FROM Documents WHERE Collection = $collection AND ($id IS NULL OR Id = $id)";
-        command.Parameters.AddWithValue("$collection", collection);
-        command.Parameters.AddWithValue("$id", (object?)query.Id ?? DBNull.Value);
-        await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
-        while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
+        var documents = await Database.QueryAsync("SELECT Id, UpdatedUtcTime FROM Documents WHERE Collection = $collection", [new("$collection", collection)],
+            reader => new DocumentMetadata(collection, reader.GetString(0),
+                DateTime.Parse(reader.GetString(1), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal)),
+            cancellationToken).ConfigureAwait(false);
+        foreach (var document in documents)
         {
-            var updated = DateTime.Parse(reader.GetString(1), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
-            yield return new DocumentMetadata(collection, reader.GetString(0), updated);
+            yield return document;
         }
     }
 }

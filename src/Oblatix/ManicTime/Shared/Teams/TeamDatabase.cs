@@ -25,16 +25,10 @@ public class TeamDatabase : IDisposable
 
     public async Task<Team[]> GetAllAsync(CancellationToken cancellationToken)
     {
-        await using var connection = await Database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
-        await using var command = connection.CreateCommand();
-        command.CommandText = "SELECT t.Id, t.Name, m.UserId, m.EnvironmentId FROM Teams t LEFT JOIN TeamMembers m ON m.TeamId = t.Id ORDER BY t.Id";
-        var rows = new List<(int Id, string Name, TeamMember? Member)>();
-        await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
-        while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
-        {
-            rows.Add((reader.GetInt32(0), reader.GetString(1), reader.IsDBNull(2) ? null : new TeamMember(reader.GetInt32(2), reader.IsDBNull(3) ? null : reader.GetString(3))));
-        }
-
+        var rows = await Database.QueryAsync("SELECT t.Id, t.Name, m.UserId, m.EnvironmentId FROM Teams t LEFT JOIN TeamMembers m ON m.TeamId = t.Id ORDER BY t.Id", [],
+            reader => (Id: reader.GetInt32(0), Name: reader.GetString(1),
+                Member: reader.IsDBNull(2) ? null : new TeamMember(reader.GetInt32(2), reader.IsDBNull(3) ? null : reader.GetString(3))),
+            cancellationToken).ConfigureAwait(false);
         return rows.GroupBy(r => (r.Id, r.Name))
             .Select(g => new Team(g.Key.Id, g.Key.Name, g.Where(r => r.Member != null).Select(r => r.Member!).ToArray()))
             .ToArray();

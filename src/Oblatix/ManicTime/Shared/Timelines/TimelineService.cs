@@ -29,20 +29,10 @@ public class TimelineService : ITimelineService
     public async Task<Timeline?> GetTimelineAsync(string timelineKey, CancellationToken cancellationToken) =>
         (await GetTimelinesAsync(cancellationToken).ConfigureAwait(false)).SingleOrDefault(t => t.TimelineKey == timelineKey);
 
-    public async Task<Timeline[]> GetTimelinesAsync(CancellationToken cancellationToken)
-    {
-        await using var connection = await Database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
-        await using var command = connection.CreateCommand();
-        command.CommandText = "SELECT TimelineKey, UserId, SchemaName, DeviceName FROM Timelines ORDER BY TimelineKey";
-        var timelines = new List<Timeline>();
-        await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
-        while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
-        {
-            timelines.Add(new Timeline(reader.GetString(0), reader.GetInt32(1), new TimelineSchema(new TimelineType(reader.GetString(2))), reader.IsDBNull(3) ? null : reader.GetString(3)));
-        }
-
-        return timelines.ToArray();
-    }
+    public async Task<Timeline[]> GetTimelinesAsync(CancellationToken cancellationToken) =>
+        (await Database.QueryAsync("SELECT TimelineKey, UserId, SchemaName, DeviceName FROM Timelines ORDER BY TimelineKey", [],
+            reader => new Timeline(reader.GetString(0), reader.GetInt32(1), new TimelineSchema(new TimelineType(reader.GetString(2))), reader.IsDBNull(3) ? null : reader.GetString(3)),
+            cancellationToken).ConfigureAwait(false)).ToArray();
 
     public async Task DeleteTimelineAsync(string timelineKey, string reason, string? environment, CancellationToken cancellationToken)
     {

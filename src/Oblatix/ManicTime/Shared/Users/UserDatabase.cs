@@ -106,14 +106,8 @@ public class UserDatabase : IUserDatabase
         ServerUser.Cache.Clear();
     }
 
-    private static async Task<List<ServerUser>> ReadAllAsync(CancellationToken cancellationToken)
-    {
-        await using var connection = await Database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
-        await using var command = connection.CreateCommand();
-        command.CommandText = $"SELECT Id, {string.Join(", ", Columns.Select(p => p.Name))} FROM Users ORDER BY Id";
-        var users = new List<ServerUser>();
-        await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
-        while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
+    private static Task<List<ServerUser>> ReadAllAsync(CancellationToken cancellationToken) =>
+        Database.QueryAsync($"SELECT Id, {string.Join(", ", Columns.Select(p => p.Name))} FROM Users ORDER BY Id", [], reader =>
         {
             var user = new ServerUser { Id = reader.GetInt32(0) };
             for (var i = 0; i < Columns.Length; i++)
@@ -121,11 +115,8 @@ public class UserDatabase : IUserDatabase
                 Columns[i].SetValue(user, FromDb(reader, i + 1, Columns[i].PropertyType));
             }
 
-            users.Add(user);
-        }
-
-        return users;
-    }
+            return user;
+        }, cancellationToken);
 
     private static object? ToDb(object? value) => value switch
     {

@@ -11,16 +11,10 @@ public class ServerRoleDatabase
 
     public async Task<RoleModel[]> GetAllAsync(CancellationToken cancellationToken)
     {
-        await using var connection = await Database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
-        await using var command = connection.CreateCommand();
-        command.CommandText = "SELECT r.RoleId, r.Name, r.IsDefault, m.UserId FROM Roles r LEFT JOIN RoleMembers m ON m.RoleId = r.RoleId ORDER BY r.Name";
-        var rows = new List<(string RoleId, string Name, bool? IsDefault, long? UserId)>();
-        await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
-        while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
-        {
-            rows.Add((reader.GetString(0), reader.GetString(1), reader.IsDBNull(2) ? null : reader.GetBoolean(2), reader.IsDBNull(3) ? null : reader.GetInt64(3)));
-        }
-
+        var rows = await Database.QueryAsync("SELECT r.RoleId, r.Name, r.IsDefault, m.UserId FROM Roles r LEFT JOIN RoleMembers m ON m.RoleId = r.RoleId ORDER BY r.Name", [],
+            reader => (RoleId: reader.GetString(0), Name: reader.GetString(1), IsDefault: reader.IsDBNull(2) ? (bool?)null : reader.GetBoolean(2),
+                UserId: reader.IsDBNull(3) ? (long?)null : reader.GetInt64(3)),
+            cancellationToken).ConfigureAwait(false);
         return rows.GroupBy(r => r.RoleId).Select(g => new RoleModel
         {
             RoleId = g.Key,

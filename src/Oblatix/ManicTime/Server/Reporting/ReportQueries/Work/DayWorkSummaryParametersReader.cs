@@ -22,25 +22,15 @@ public class DayWorkSummaryParametersReader
         where TGroup : notnull
     {
         using var profiling = Profiler.Task();
-        await using var connection = await Database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
-        await using var command = connection.CreateCommand();
-        command.CommandText = """
+        var activities = await Database.QueryAsync(
+            """
             SELECT t.UserId, t.EnvironmentId, a.StartLocalTime, a.EndLocalTime FROM Activities a JOIN Timelines t ON t.TimelineKey = a.TimelineKey
             WHERE a.StartLocalTime >= $from AND a.StartLocalTime < $to ORDER BY a.StartLocalTime
-            """;
-        command.Parameters.AddWithValue("$from", query.FromDay.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
-        command.Parameters.AddWithValue("$to", query.ToDay.AddDays(1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
-        var activities = new List<DayActivity>();
-        await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
-        while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
-        {
-            if (query.UserIds.Contains(reader.GetInt32(0)))
-            {
-                activities.Add(new DayActivity(new UserEnvironment(reader.GetInt32(0), reader.IsDBNull(1) ? "" : reader.GetString(1)),
-                    DateTime.Parse(reader.GetString(2), CultureInfo.InvariantCulture), DateTime.Parse(reader.GetString(3), CultureInfo.InvariantCulture)));
-            }
-        }
-
-        return new(activities.GroupBy(a => query.GetGroup(a.UserEnvironment)).ToDictionary(g => g.Key, g => g.ToArray()), query.RequiredPresence);
+            """,
+            [new("$from", query.FromDay.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)), new("$to", query.ToDay.AddDays(1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))],
+            reader => new DayActivity(new UserEnvironment(reader.GetInt32(0), reader.IsDBNull(1) ? "" : reader.GetString(1)),
+                DateTime.Parse(reader.GetString(2), CultureInfo.InvariantCulture), DateTime.Parse(reader.GetString(3), CultureInfo.InvariantCulture)),
+            cancellationToken).ConfigureAwait(false);
+        return new(activities.Where(a => query.UserIds.Contains(a.UserEnvironment.UserId)).GroupBy(a => query.GetGroup(a.UserEnvironment)).ToDictionary(g => g.Key, g => g.ToArray()), query.RequiredPresence);
     }
 }

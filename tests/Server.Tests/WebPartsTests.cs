@@ -1,10 +1,14 @@
+using Autofac;
+using Microsoft.ApplicationInsights;
 using Microsoft.ApplicationInsights.Channel;
 using Microsoft.ApplicationInsights.DataContracts;
-using Microsoft.ApplicationInsights.Extensibility;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
-using Oblatix.ManicTime.Server.AppInsights;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server.Links;
 using Oblatix.ManicTime.Shared;
+using Server.Shell;
 
 namespace Server.Tests;
 
@@ -57,34 +61,41 @@ public class WebPartsTests
     }
 
     [Fact]
-    public void SamplingSettingsAreLoggedAtStart()
+    public async Task SamplingKeepsExcludedItemsAndTheConfiguredShareOfOthers()
     {
-        var log = StartWithSettings("""{ "appInsights": { "sampling": { "percentage": 50, "excludedCategories": [ "Oblatix" ] } } }""", _ => { });
-        Assert.Contains("Sampling enabled: {\"Percentage\":50.0", log);
-    }
-
-    [Fact]
-    public void ExcludedTelemetryIsNotSampled()
-    {
-        var next = new Collector();
-        var processor = new ExtendedSamplingTelemetryProcessor(next, ["Oblatix.ManicTime"], SeverityLevel.Error);
-        var excludedCategory = new TraceTelemetry("a") { SeverityLevel = SeverityLevel.Information };
-        excludedCategory.Properties["CategoryName"] = "oblatix.manictime.server";
-        var severe = new TraceTelemetry("b") { SeverityLevel = SeverityLevel.Critical };
-        var other = new TraceTelemetry("c") { SeverityLevel = SeverityLevel.Warning };
-        foreach (var telemetry in new[] { excludedCategory, severe, other })
+        using var server = new TestServer();
+        using (var updater = await server.AppSettings.GetUpdaterForGlobalScopeAsync())
         {
-            ((ISupportSampling)telemetry).SamplingPercentage = 10;
-            processor.Process(telemetry);
+            updater.Set("appInsights", JObject.Parse("""{ "connectionString": "InstrumentationKey=00000000-0000-0000-0000-000000000001", "sampling": { "percentage": 10, "excludedCategories": [ "Oblatix" ] } }"""));
+            await updater.CommitAsync();
         }
 
-        Assert.Equal([100d, 100d, 10d], next.Items.Select(t => ((ISupportSampling)t).SamplingPercentage!.Value));
+        var channel = new Collector();
+        var builder = WebApplication.CreateBuilder();
+        builder.Services.AddSingleton<ITelemetryChannel>(channel);
+        var startup = new Startup(server.Get<IContainer>(), []);
+        startup.ConfigureServices(builder.Services);
+        var app = builder.Build();
+        startup.Configure(app);
+        var client = app.Services.GetRequiredService<TelemetryClient>();
+        for (var i = 0; i < 1000; i++)
+        {
+            client.TrackTrace("ordinary");
+            client.TrackTrace("excluded", new Dictionary<string, string> { ["CategoryName"] = "Oblatix.ManicTime.Server" });
+        }
+
+        Assert.Equal(1000, channel.Items.Count(t => t.Message == "excluded"));
+        Assert.InRange(channel.Items.Count(t => t.Message == "ordinary"), 50, 150);
     }
 
-    private sealed class Collector : ITelemetryProcessor
+    private sealed class Collector : ITelemetryChannel
     {
-        public List<ITelemetry> Items { get; } = [];
-        public void Process(ITelemetry item) => Items.Add(item);
+        public List<TraceTelemetry> Items { get; } = [];
+        public bool? DeveloperMode { get; set; }
+        public string? EndpointAddress { get; set; }
+        public void Send(ITelemetry item) => Items.AddRange(item as TraceTelemetry is { } trace ? [trace] : []);
+        public void Flush() { }
+        public void Dispose() { }
     }
 
     [Fact]

@@ -30,7 +30,11 @@ public class Startup
         services.AddAutofacKeyStore(_container);
         var settings = _container.Resolve<GlobalAppSettings>().GetSnapshot();
         var connectionString = settings.Get<string>("appInsights.connectionString");
-        services.AddApplicationInsightsTelemetry(options => options.ConnectionString = connectionString);
+        services.AddApplicationInsightsTelemetry(options =>
+        {
+            options.ConnectionString = connectionString;
+            options.EnableAdaptiveSampling = false;
+        });
         services.Configure<TelemetryConfiguration>(configuration => configuration.DisableTelemetry = connectionString == null);
         services.AddSingleton(Options.Create(settings.Get<AppInsightsSamplingSettings>("appInsights.sampling") ?? new AppInsightsSamplingSettings()));
         var mvc = services.AddControllers(options => options.Filters.Add<ExceptionStatusFilter>()).AddNewtonsoftJson();

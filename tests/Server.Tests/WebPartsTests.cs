@@ -54,7 +54,7 @@ public class WebPartsTests
             server.Client().GetAsync("/ui-api/license/check").Wait();
         });
 
-        Assert.Contains("Request GET /ui-api/license from 127.0.0.1", log);
+        Assert.Single(log.Split('\n'), line => line.Contains("Request GET /ui-api/license from 127.0.0.1"));
         Assert.DoesNotContain("Request GET /ui-api/setup", log);
         Assert.DoesNotContain("Request GET /ui-api/license/check", log);
         Assert.Contains("Invalid IP address not-an-ip. It will be ignored", log);

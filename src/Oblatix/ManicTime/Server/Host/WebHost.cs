@@ -32,7 +32,8 @@ public class WebHost : IWebHost, IDisposable
     {
         _host = Microsoft.Extensions.Hosting.Host.CreateDefaultBuilder()
             .UseServiceProviderFactory(new AutofacChildLifetimeScopeServiceProviderFactory(_container))
-            .ConfigureLogging(logging => logging.ClearProviders().AddProvider(fileLoggerWriter))
+            // the container's file logger provider (the same log file) serves the host's loggers too
+            .ConfigureLogging(logging => logging.ClearProviders())
             .ConfigureWebHostDefaults(web => web
                 .UseUrls(Url)
                 .UseStartup(_ => (TStartup)Activator.CreateInstance(typeof(TStartup), _container, additionalControllerAssemblies)!))

@@ -58,10 +58,10 @@ public class TeamsTests
         using var server = new TestServer();
         await Database.ExecuteAsync(
             """
-            INSERT INTO Timelines (TimelineKey, UserId, SchemaName) VALUES ('t1', 1, 'ManicTime/ComputerUsage'), ('t2', 2, 'ManicTime/ComputerUsage');
+            INSERT INTO Timelines (TimelineKey, UserId, SchemaName) VALUES ('t1', 1, 'ManicTime/ComputerUsage'), ('t2', 2, 'ManicTime/ComputerUsage'), ('t3', 1, 'ManicTime/Tags');
             INSERT INTO Activities (TimelineKey, StartLocalTime, EndLocalTime) VALUES
-                ('t1', '2026-03-02T08:00:00', '2026-03-02T12:00:00'), ('t1', '2026-03-02T13:00:00', '2026-03-02T17:00:00'),
-                ('t1', '2026-03-03T09:00:00', '2026-03-03T10:00:00'), ('t2', '2026-03-03T10:00:00', '2026-03-03T11:30:00'),
+                ('t1', '2026-03-02T08:00:00', '2026-03-02T12:00:00'), ('t1', '2026-03-02T13:00:00', '2026-03-02T17:00:00'), ('t3', '2026-03-02T10:00:00', '2026-03-02T11:00:00'),
+                ('t1', '2026-03-03T09:00:00', '2026-03-03T10:00:00'), ('t2', '2026-03-03T08:00:00', '2026-03-03T11:30:00'), ('t2', '2026-03-03T22:00:00', '2026-03-04T01:00:00'),
                 ('t2', '2026-03-05T10:00:00', '2026-03-05T11:00:00');
             """, []);
         var reader = server.Get<DayWorkSummaryReader>();
@@ -70,7 +70,9 @@ public class TeamsTests
         var byUser = await reader.GetAsync(new DayWorkSummaryQuery<int>([1, 2], new(2026, 3, 2), new(2026, 3, 3), u => u.UserId, presence));
         Assert.Equal([(new DateOnly(2026, 3, 2), 8 * 3600, true), (new DateOnly(2026, 3, 3), 3600, false)],
             byUser[1].Select(d => (d.Day, d.WorkSeconds, d.MeetsRequiredPresence == true)));
-        Assert.Equal(5400, Assert.Single(byUser[2]).WorkSeconds);
+        var endsAfterMidnight = Assert.Single(byUser[2]);
+        Assert.Equal((8 * 3600, 25 * 3600, 23400, true),
+            (endsAfterMidnight.StartTime.Seconds, endsAfterMidnight.EndTime.Seconds, endsAfterMidnight.WorkSeconds, endsAfterMidnight.MeetsRequiredPresence == true));
 
         Assert.Null(await reader.GetSingleOrNullAsync(new DayWorkSummaryQuery<int>([3], new(2026, 3, 2), new(2026, 3, 3), u => u.UserId)));
         var single = await reader.GetSingleOrNullAsync(new DayWorkSummaryQuery<int>([2], new(2026, 3, 2), new(2026, 3, 3), u => u.UserId));

@@ -4,7 +4,7 @@ using Oblatix.ManicTime.Shared.Time;
 namespace Oblatix.ManicTime.Server.Controllers.WebSite.Personal.Dashboard;
 
 /// <summary>
-/// One day of work: first start, last end and time worked; whether the day covered the required presence, when one is required.
+/// One day of work: first start, last end (from the day's midnight, so past 24 h when it ends the next day) and the time its activities cover; whether the day covered the required presence, when one is required.
 /// </summary>
 public record DayWorkSummary(DateOnly Day, TimeOnlySeconds StartTime, TimeOnlySeconds EndTime, int WorkSeconds, bool? MeetsRequiredPresence)
 {
@@ -16,9 +16,21 @@ public record DayWorkSummary(DateOnly Day, TimeOnlySeconds StartTime, TimeOnlySe
 
     private static DayWorkSummary Create(DateOnly day, DayActivity[] activities, RequiredPresence? requiredPresence)
     {
-        var start = TimeOnlySeconds.FromTimeOnly(TimeOnly.FromDateTime(activities.Min(a => a.StartLocalTime)));
-        var end = TimeOnlySeconds.FromTimeOnly(TimeOnly.FromDateTime(activities.Max(a => a.EndLocalTime)));
-        var workSeconds = (int)activities.Sum(a => (a.EndLocalTime - a.StartLocalTime).TotalSeconds);
+        var midnight = day.ToDateTime(TimeOnly.MinValue);
+        var start = new TimeOnlySeconds((int)(activities.Min(a => a.StartLocalTime) - midnight).TotalSeconds);
+        var end = new TimeOnlySeconds((int)(activities.Max(a => a.EndLocalTime) - midnight).TotalSeconds);
+        var workSeconds = 0;
+        var coveredUntil = midnight;
+        foreach (var activity in activities.OrderBy(a => a.StartLocalTime))
+        {
+            var from = activity.StartLocalTime > coveredUntil ? activity.StartLocalTime : coveredUntil;
+            if (activity.EndLocalTime > from)
+            {
+                workSeconds += (int)(activity.EndLocalTime - from).TotalSeconds;
+                coveredUntil = activity.EndLocalTime;
+            }
+        }
+
         bool? meetsRequiredPresence = requiredPresence == null
             ? null
             : (requiredPresence.FromTotalSeconds ?? 0) >= start.Seconds && (requiredPresence.ToTotalSeconds ?? 0) <= end.Seconds;

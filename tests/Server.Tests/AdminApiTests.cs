@@ -93,6 +93,8 @@ public class AdminApiTests
 
         Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/ui-api/screenshotsSettings")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/ui-api/setup")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsync("/ui-api/setup", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/ui-api/setup/checkUser?clientUsername=admin")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsJsonAsync("/ui-api/license", new { licenseType = "trial" })).StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, (await client.GetAsync("/ui-api/license")).StatusCode);
         Assert.Null((string?)(await GetJsonAsync(client, "/ui-api/license/check?licenseName=x&licenseKey=y"))!["errorMessage"]);

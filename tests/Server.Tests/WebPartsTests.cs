@@ -39,6 +39,8 @@ public class WebPartsTests
         var sequence = new RandomSequence(Guid.Empty, 5);
         var uri = server.Get<IUris>().TimelineUpdatedActivities("k1", new DateTime(2026, 1, 2, 3, 4, 5), new DateTime(2026, 1, 3), sequence);
         Assert.Equal("http://127.0.0.1:8080/api/timelines/k1/activities?fromTime=2026-01-02T03:04:05&toTime=2026-01-03T00:00:00&updatedAfterTimestamp=" + sequence.Format(), uri);
+        Assert.Equal("http://127.0.0.1:8080/api/timelines/k1/activities?fromTime=2026-01-02T03:04:05&toTime=2026-01-03T00:00:00",
+            server.Get<IUris>().TimelineUpdatedActivities("k1", new DateTime(2026, 1, 2, 3, 4, 5), new DateTime(2026, 1, 3), null!));
         Assert.Equal("http://127.0.0.1:8080/api/screenshots/e1/list?updatedAfterTimestamp=7", server.Get<IUris>().ListScreenshotsUpdates("e1", "7"));
     }
 

@@ -103,7 +103,7 @@ namespace Oblatix.ManicTime.Server.Links
             RandomSequence updatedAfterTimestamp)
         {
             string uri = updatedAfterTimestamp == null
-                ? TimelineActivities(timelineKey)
+                ? CreateUri($"timelines/{timelineKey}/activities", "fromTime", "toTime")
                 : CreateUri(
                     $"timelines/{timelineKey}/activities",
                     "fromTime",

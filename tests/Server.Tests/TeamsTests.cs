@@ -40,6 +40,11 @@ public class TeamsTests
 
         await teams.SaveAsync(two with { Members = [] }, CancellationToken.None);
         Assert.Null(await WaitForPrimaryTeamAsync(server, ann.Id, null));
+
+        // another team inserted right behind a new one, as a concurrent save does
+        await Database.ExecuteAsync("CREATE TRIGGER Behind AFTER INSERT ON Teams WHEN NEW.Name = 'Three' BEGIN INSERT INTO Teams (Name) VALUES ('Four'); END", []);
+        var three = await teams.SaveAsync(new Team(0, "Three", []), CancellationToken.None);
+        Assert.Equal("Three", (await teams.GetAllAsync(CancellationToken.None)).Single(t => t.Id == three.Id).Name);
     }
 
     [Fact]

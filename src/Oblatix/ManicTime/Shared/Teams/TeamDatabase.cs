@@ -39,8 +39,8 @@ public class TeamDatabase : IDisposable
         var id = team.Id;
         if (id == 0)
         {
-            await Database.ExecuteAsync("INSERT INTO Teams (Name) VALUES ($name)", [new("$name", team.Name)], cancellationToken).ConfigureAwait(false);
-            id = (await GetAllAsync(cancellationToken).ConfigureAwait(false)).Max(t => t.Id);
+            id = (await Database.QueryAsync("INSERT INTO Teams (Name) VALUES ($name); SELECT last_insert_rowid();", [new("$name", team.Name)],
+                reader => reader.GetInt32(0), cancellationToken).ConfigureAwait(false)).Single();
         }
         else
         {

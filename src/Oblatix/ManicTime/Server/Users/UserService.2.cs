@@ -104,7 +104,7 @@ public partial class UserService : IUserService
                                         command.Parameters.Add(usernameQueryParameter);
 
                                         var result = await command.ExecuteScalarAsync(cancellationToken);
-                                        if (result is null or DBNull)
+                                        if (result is not null)
                                         {
                                             var sqlCommand = await dbNode.CreateCommandAsync(
                                                 $"UPDATE [{Constants.DbSchemaName}].[Users] SET PasswordResetSecret=@queryHash, PasswordResetSecretValidUntil=@validUntil WHERE Username=@username");
@@ -133,7 +133,7 @@ public partial class UserService : IUserService
                             }
                             catch (Exception)
                             {
-                                // Ignore exceptions
+                                throw;
                             }
                         }
                         var sqlTimeout = Settings.Application.Current.SqlCommandExecuteMaximumSeconds;
@@ -348,7 +348,10 @@ public partial class UserService : IUserService
         }
         finally
         {
-            IsUserCountBelowLicenseLimitCache = null;
+            using (await IsUserCountBelowLicenseLimitCacheLock.UpgradeableReadLockAsync(CancellationToken.None))
+            {
+                IsUserCountBelowLicenseLimitCache = null;
+            }
         }
     }
 

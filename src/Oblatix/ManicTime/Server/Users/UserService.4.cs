@@ -41,7 +41,12 @@ public partial class UserService : IUserService
 
         if (userWorkTimes.Any())
         {
-            userWtSettings.RemoveRange(userWorkTimes);
+            foreach (var userWorkTime in userWorkTimes)
+            {
+                userWorkTime.Users = userWorkTime.Users.Where(x => x != userId).ToArray();
+            }
+
+            userWtSettings.RemoveRange(userWorkTimes.Where(x => x.Users.Length == 0));
             updater.SetWorkTimeCustomWorkTime(userWtSettings);
             await updater.CommitAsync(cancellationToken).ConfigureAwait(false);
         }

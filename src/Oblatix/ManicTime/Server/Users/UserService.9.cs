@@ -59,7 +59,7 @@ public partial class UserService : IUserService
             throw new ArgumentException("UnlockUser arguments are missing.");
         }
 
-        var queryResponse = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), CancellationToken.None)
+        var queryResponse = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken)
                                                .ConfigureAwait(false);
         var result = queryResponse.SingleOrDefault();
         if (result == null || result.LockSecret == null || TripleDesCipher.Decrypt(result.LockSecret) != manicTimeUser.LockSecret)

@@ -70,7 +70,7 @@ public class WebHostController
 
                 ExecuteAndLogError(() =>
                 {
-                    var timeoutTokenSource = new CancellationTokenSource();
+                    using var timeoutTokenSource = new CancellationTokenSource();
                     timeoutTokenSource.CancelAfter(TimeSpan.FromMinutes(3));
                     _startupServiceController?.StopAllServicesAsync(TimeSpan.FromMinutes(1), timeoutTokenSource.Token).Wait(timeoutTokenSource.Token);
                 });

@@ -10,7 +10,7 @@ namespace Oblatix.ManicTime.Server.Logging;
 /// </summary>
 public class RequestLoggingMiddleware(RequestDelegate next, GlobalAppSettings appSettings, ILogger<RequestMatcher> logger)
 {
-    private (IGlobalAppSettingsSnapshot Settings, RequestMatcher Matcher)? _current;
+    private Current? _current;
 
     public async Task InvokeAsync(HttpContext context)
     {
@@ -34,10 +34,12 @@ public class RequestLoggingMiddleware(RequestDelegate next, GlobalAppSettings ap
         if (current?.Settings != settings)
         {
             var requestLoggingSettings = settings.Get<RequestLoggingSettings>("requestLogging") ?? new RequestLoggingSettings();
-            current = (settings, RequestMatcher.Create(() => logger.IsEnabled(LogLevel.Debug), requestLoggingSettings, logger));
+            current = new(settings, RequestMatcher.Create(() => logger.IsEnabled(LogLevel.Debug), requestLoggingSettings, logger));
             _current = current;
         }
 
-        return current.Value.Matcher;
+        return current.Matcher;
     }
+
+    private sealed record Current(IGlobalAppSettingsSnapshot Settings, RequestMatcher Matcher);
 }

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 
 /// <summary>
-/// The obfuscator's table of integer constants, rebuilt from the uses of each id.
+/// The integer constants of CryptoHelpers and SmtpSettings, by id.
 /// </summary>
 internal static class ConstantPool
 {

@@ -490,8 +490,8 @@ internal static class CryptoHelpers
                 throw;
             }
 
-            string message = string.Format(FileErrorMessages.wzn, ex.Message, path);
-            WriteTrace(FileErrorMessages.wzo, message);
+            string message = string.Format(FileErrorMessages.CouldNotDeleteFile, ex.Message, path);
+            WriteTrace(FileErrorMessages.TraceCategory, message);
         }
     }
 

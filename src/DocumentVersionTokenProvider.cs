@@ -18,7 +18,7 @@ internal class DocumentVersionTokenProvider
 
     private void Refresh()
     {
-        _hmacKey = Resources.aiRelatedRh18;
+        _hmacKey = Resources.WebCatHmacKey;
     }
 
     public async Task<string?> GetVersionTokenAsync()
@@ -28,7 +28,7 @@ internal class DocumentVersionTokenProvider
             return _key;
         }
 
-        var lastUpdated = (await _encryptionConfigDb.GetMetadataAsync(Resources.aiRelatedPlmASD, DocumentQuery.All, CancellationToken.None).ToArrayAsync().ConfigureAwait(false))
+        var lastUpdated = (await _encryptionConfigDb.GetMetadataAsync(Resources.EncryptionConfigCollection, DocumentQuery.All, CancellationToken.None).ToArrayAsync().ConfigureAwait(false))
             .MinBy(a => a.UpdatedUtcTime)
             ?.UpdatedUtcTime;
 
@@ -52,6 +52,6 @@ internal class DocumentVersionTokenProvider
     {
         using var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(_hmacKey));
         var hash = hmac.ComputeHash(bytes);
-        return Convert.ToBase64String(bytes) + Resources.aiRelatedCdmASD + Convert.ToBase64String(hash);
+        return Convert.ToBase64String(bytes) + Resources.TokenSeparator + Convert.ToBase64String(hash);
     }
 }

@@ -3,6 +3,6 @@
 /// </summary>
 internal static class FileErrorMessages
 {
-    internal const string wzn = "Could not delete file {1}: {0}";
-    internal const string wzo = "Licensing";
+    internal const string CouldNotDeleteFile = "Could not delete file {1}: {0}";
+    internal const string TraceCategory = "Licensing";
 }

@@ -5,7 +5,7 @@ using System.Security.Cryptography;
 /// </summary>
 internal static class LazyLoader
 {
-    internal static void wyy(SmtpSettings settings)
+    internal static void InitializeEmptyPassword(SmtpSettings settings)
     {
         settings.EncryptedPassword = settings.RsaProvider.Encrypt([], false);
         settings.EncryptionIv = RandomNumberGenerator.GetBytes(16);

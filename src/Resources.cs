@@ -3,7 +3,7 @@
 /// </summary>
 internal static class Resources
 {
-    internal const string aiRelatedRh18 = "PLACEHOLDER_WEBCAT_HMAC_KEY";
-    internal const string aiRelatedPlmASD = "EncryptionConfig";
-    internal const string aiRelatedCdmASD = ".";
+    internal const string WebCatHmacKey = "PLACEHOLDER_WEBCAT_HMAC_KEY";
+    internal const string EncryptionConfigCollection = "EncryptionConfig";
+    internal const string TokenSeparator = ".";
 }

@@ -145,7 +145,7 @@ internal partial class SmtpSettings
         {
             if (encryptedPassword == null)
             {
-                LazyLoader.wyy(this);
+                LazyLoader.InitializeEmptyPassword(this);
             }
 
             return encryptedPassword;
@@ -163,7 +163,7 @@ internal partial class SmtpSettings
         {
             if (encryptionIv == null)
             {
-                LazyLoader.wyy(this);
+                LazyLoader.InitializeEmptyPassword(this);
             }
 
             return encryptionIv;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 
 /// <summary>
-/// The obfuscator's table of strings, rebuilt from the uses of each id (a write id and its read id hold the same name).
+/// The strings of CryptoHelpers and SmtpSettings, by id (a write id and its read id hold the same name).
 /// </summary>
 internal static class StringLookup
 {

@@ -52,10 +52,10 @@ public class LicensingTests
         await server.Get<LicenseWriter>().WriteLicenseAsync(LicenseKey.None, CancellationToken.None);
         Assert.Null(await server.Get<IWebCatApiKeyProvider>().GetApiKeyAsync());
 
-        await Database.ExecuteAsync("INSERT INTO Documents (Collection, Id, UpdatedUtcTime) VALUES ($c, 'a', '2026-01-02 03:04:05')", [new("$c", Resources.aiRelatedPlmASD)]);
+        await Database.ExecuteAsync("INSERT INTO Documents (Collection, Id, UpdatedUtcTime) VALUES ($c, 'a', '2026-01-02 03:04:05')", [new("$c", Resources.EncryptionConfigCollection)]);
         var token = await server.Get<IWebCatApiKeyProvider>().GetApiKeyAsync();
         var dayNumber = BitConverter.GetBytes(new DateOnly(2026, 1, 2).DayNumber);
-        Assert.StartsWith(Convert.ToBase64String(dayNumber) + Resources.aiRelatedCdmASD, token);
+        Assert.StartsWith(Convert.ToBase64String(dayNumber) + Resources.TokenSeparator, token);
     }
 
     [Fact]

@@ -93,13 +93,13 @@ public partial class UserService : IUserService
 
             await _userDatabase.UpdateAsync(
                 identity: user,
-                update_: _ =>
+                update: storedUser =>
                 {
-                    _.Username = windowsUser.Username ?? "";
-                    _.Sid = windowsUser.Sid;
-                    _.FullName = windowsUser.FullName;
-                    _.Email = windowsUser.Email;
-                    _.IsDeletedInSource = false;
+                    storedUser.Username = windowsUser.Username ?? "";
+                    storedUser.Sid = windowsUser.Sid;
+                    storedUser.FullName = windowsUser.FullName;
+                    storedUser.Email = windowsUser.Email;
+                    storedUser.IsDeletedInSource = false;
                 },
                 cancellationToken);
 
@@ -116,7 +116,7 @@ public partial class UserService : IUserService
     [SupportedOSPlatform("windows")]
     public async Task RenameDuplicateUsernamesAsync(CancellationToken cancellationToken)
     {
-        IList<ServerUser> existingUsers = await _userDatabase.SelectAsync(_ => _.OrderBy(user => user.Id), cancellationToken);
+        IList<ServerUser> existingUsers = await _userDatabase.SelectAsync(users => users.OrderBy(user => user.Id), cancellationToken);
 
         Dictionary<string?, IList<ServerUser>> usersGroupedByUsername = new(StringComparer.OrdinalIgnoreCase);
 

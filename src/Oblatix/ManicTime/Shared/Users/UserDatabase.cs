@@ -31,7 +31,7 @@ public interface IUserDatabase
     Task<IList<ServerUser>> SelectAsync(Func<IEnumerable<ServerUser>, IEnumerable<ServerUser>> query, CancellationToken cancellationToken);
     Task<ServerUser> SaveAsync(ServerUser user, CancellationToken cancellationToken);
     Task UpdateAsync(ServerUser user, CancellationToken cancellationToken);
-    Task UpdateAsync(ServerUser identity, Action<ServerUser> update_, CancellationToken cancellationToken);
+    Task UpdateAsync(ServerUser identity, Action<ServerUser> update, CancellationToken cancellationToken);
     Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken);
 }
 
@@ -88,10 +88,10 @@ public class UserDatabase : IUserDatabase
 
     public Task UpdateAsync(ServerUser user, CancellationToken cancellationToken) => SaveAsync(user, cancellationToken);
 
-    public Task UpdateAsync(ServerUser identity, Action<ServerUser> update_, CancellationToken cancellationToken)
+    public Task UpdateAsync(ServerUser identity, Action<ServerUser> update, CancellationToken cancellationToken)
     {
         var user = identity with { };
-        update_(user);
+        update(user);
         return SaveAsync(user, cancellationToken);
     }
 

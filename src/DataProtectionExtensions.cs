@@ -16,7 +16,7 @@ using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 
 internal static class DataProtectionExtensions {
-    public static void AddAutofacKeyStore(this IServiceCollection services, IContainer component) {
+    public static void AddAutofacKeyStore(this IServiceCollection services, IContainer container) {
         if (OperatingSystem.IsWindows()) {
             return;
         }
@@ -24,7 +24,7 @@ internal static class DataProtectionExtensions {
         services.AddDataProtection()
             .AddKeyManagementOptions(config => {
                 config.XmlEncryptor = new NullXmlEncryptor();
-                config.XmlRepository = component.Resolve<FileXmlRepository>();
+                config.XmlRepository = container.Resolve<FileXmlRepository>();
             });
     }
 }

@@ -21,12 +21,12 @@ public class ErrorHelper
 
     public async Task<string> CreateTimelineErrorMessageAsync(Exception ex, string timelineKey, CancellationToken cancellationToken)
     {
-        var info = await CreateTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+        var info = await GetTimelineDescriptionAsync(timelineKey, cancellationToken).ConfigureAwait(false);
         return info == null
             ? $"Error on timeline {timelineKey}. {ex}"
             : $"Error on timeline {info.Item1}, {info.Item2}, {info.Item3}, {info.Item4}. {ex}";
     }
-    private async Task<Tuple<string, string, string, string>> CreateTimelineAsync(string timelineKey, CancellationToken cancellationToken)
+    private async Task<Tuple<string, string, string, string>> GetTimelineDescriptionAsync(string timelineKey, CancellationToken cancellationToken)
     {
         try
         {

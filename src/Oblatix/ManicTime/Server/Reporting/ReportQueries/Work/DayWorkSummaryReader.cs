@@ -19,7 +19,7 @@ public class DayWorkSummaryReader
     {
         using var profiling = Profiler.Task();
 
-        var createGroupedParameters = await _parametersReader.GetGroupedAsync(query, cancellationToken).ConfigureAwait(false);
-        return DayWorkSummary.CreateGrouped(createGroupedParameters);
+        var groupedParameters = await _parametersReader.GetGroupedAsync(query, cancellationToken).ConfigureAwait(false);
+        return DayWorkSummary.CreateGrouped(groupedParameters);
     }
 }

@@ -240,7 +240,7 @@ internal partial class SmtpSettings
             else
             {
                 string format = StringLookup.ywn(5458);
-                throw new InvalidOperationException(string.Format(format, (object)reader.Name));
+                throw new InvalidOperationException(string.Format(format, reader.Name));
             }
         }
 

@@ -20,8 +20,7 @@ public partial class UserService : IUserService
         using var _ = Profiler.Task("UserService.GetAsync");
         var query = UserDatabaseQuery.All.WithUserTypeAndKey(userSource.UserType, userSource.UserKey);
         var serverUsers = await _userDatabase.GetAsync(query, cancellationToken).ConfigureAwait(false);
-        var serverUser = serverUsers.SingleOrDefault();
-        return serverUser;
+        return serverUsers.SingleOrDefault();
     }
 
     /// <summary>
@@ -45,8 +44,7 @@ public partial class UserService : IUserService
         var clientResetSecret = TripleDesCipher.Encrypt(manicTimeUser.PasswordResetSecret);
         var forgotten = serverUser.ForgetPassword(clientResetSecret, manicTimeUser.PasswordResetDate.Value);
 
-        var savedUser = await _userDatabase.SaveAsync(forgotten, cancellationToken).ConfigureAwait(false);
-        return savedUser;
+        return await _userDatabase.SaveAsync(forgotten, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>

@@ -70,8 +70,7 @@ public partial class UserService : IUserService
         if (u == null)
             return null;
         var lockedUser = u.Lock(TripleDesCipher.Encrypt(mtUser.LockSecret!));
-        var savedUser = await _userDatabase.SaveAsync(lockedUser, cancellationToken).ConfigureAwait(false);
-        return savedUser;
+        return await _userDatabase.SaveAsync(lockedUser, cancellationToken).ConfigureAwait(false);
     }
     
     private async Task<bool> IsUserCountBelowLicenseLimitAsync(CancellationToken ct)
